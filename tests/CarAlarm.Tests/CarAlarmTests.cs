@@ -1,0 +1,95 @@
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using GTA;
+using GTA.Native;
+using Xunit;
+
+namespace CarAlarm.Tests
+{
+    // Drives the real script through the game's side of the stand-in, with the shipped CarAlarm.ini
+    public class CarAlarmTests
+    {
+        private readonly CarAlarm script;
+
+        public CarAlarmTests()
+        {
+            File.Delete(this.LogPath);
+            Function.Calls.Clear();
+            this.script = new CarAlarm();
+        }
+
+        private string LogPath
+        {
+            get { return Game.InstallFolder + "\\scripts\\CarAlarm.log"; }
+        }
+
+        private Vehicle Drive(Vehicle vehicle)
+        {
+            vehicle.Driver = this.script.Player.Character;
+            this.script.Player.Character.CurrentVehicle = vehicle;
+            return vehicle;
+        }
+
+        private Vehicle SaveNewCar()
+        {
+            Vehicle vehicle = this.Drive(new Vehicle());
+            this.script.PressKey(Keys.Z);
+            return vehicle;
+        }
+
+        private static bool Called(string name, params object[] arguments)
+        {
+            return Function.Calls.Any(call => call.Key == name && call.Value.SequenceEqual(arguments));
+        }
+
+        [Fact]
+        public void SaveKeyAsDriverSavesTheCarAndStartWasLogged()
+        {
+            Vehicle vehicle = this.SaveNewCar();
+
+            Assert.True(Called("SET_CAR_AS_MISSION_CAR", vehicle, true));
+            Assert.Equal("Your car", vehicle.Blip.Name);
+            Assert.Equal(BlipColor.White, vehicle.Blip.Color);
+            Assert.Equal(BlipDisplay.ArrowAndMap, vehicle.Blip.Display);
+            Assert.Contains("CarAlarm - Started", File.ReadAllText(this.LogPath));
+        }
+
+        [Fact]
+        public void SaveKeyOnFootSavesNothing()
+        {
+            this.script.PressKey(Keys.Z);
+
+            Assert.Empty(Function.Calls);
+        }
+
+        [Fact]
+        public void SavingASecondCarReleasesTheFirst()
+        {
+            Vehicle first = this.SaveNewCar();
+            first.DoorLock = DoorLock.CantLeaveIncCjX;
+            this.script.Player.Character.CurrentVehicle = null;
+            Vehicle second = this.SaveNewCar();
+
+            Assert.True(Called("SET_CAR_AS_MISSION_CAR", first, false));
+            Assert.Equal(DoorLock.None, first.DoorLock);
+            Assert.Null(first.Blip);
+            Assert.Equal("Your car", second.Blip.Name);
+        }
+
+        [Fact]
+        public void ShiftSaveKeyReleasesTheCar()
+        {
+            Vehicle vehicle = this.SaveNewCar();
+            vehicle.DoorLock = DoorLock.CantLeaveIncCjX;
+            this.script.PressKey(Keys.Shift | Keys.Z);
+
+            Assert.True(Called("SET_CAR_AS_MISSION_CAR", vehicle, false));
+            Assert.Equal(DoorLock.None, vehicle.DoorLock);
+            Assert.True(Called("FORCE_CAR_LIGHTS", vehicle, 0));
+            Assert.True(Called("SET_VEH_INDICATORLIGHTS", vehicle, false));
+            Assert.True(Called("SET_VEH_ALARM", vehicle, false));
+            Assert.Null(vehicle.Blip);
+        }
+    }
+}
