@@ -91,5 +91,46 @@ namespace CarAlarm.Tests
             Assert.True(Called("SET_VEH_ALARM", vehicle, false));
             Assert.Null(vehicle.Blip);
         }
+
+        [Fact]
+        public void DrivingTheSavedCarFastLocksItUntilThePlayerIsOut()
+        {
+            Vehicle vehicle = this.SaveNewCar();
+            vehicle.DoorsOpen = true;
+            vehicle.Speed = 81;
+            this.script.DoTick();
+
+            Assert.False(vehicle.DoorsOpen);
+            Assert.Equal(DoorLock.CantLeaveIncCjX, vehicle.DoorLock);
+
+            this.script.Player.Character.CurrentVehicle = null;
+            this.script.DoTick();
+
+            Assert.Equal(DoorLock.None, vehicle.DoorLock);
+        }
+
+        [Fact]
+        public void DrivingSlowOrAnotherCarLocksNothing()
+        {
+            Vehicle saved = this.SaveNewCar();
+            saved.Speed = 80;
+            this.script.DoTick();
+
+            Assert.Equal(DoorLock.None, saved.DoorLock);
+
+            Vehicle other = this.Drive(new Vehicle { Speed = 81 });
+            this.script.DoTick();
+
+            Assert.Equal(DoorLock.None, other.DoorLock);
+        }
+
+        [Fact]
+        public void TheSoundsThatPlayAsksForAreInTheAssembly()
+        {
+            foreach (string sound in new[] { "doorlockinside", "lockremote", "unlockremote" })
+            {
+                Assert.NotNull(typeof(CarAlarm).Assembly.GetManifestResourceStream("CarAlarm." + sound + ".wav"));
+            }
+        }
     }
 }
