@@ -157,6 +157,7 @@ namespace CarAlarm
                 if (this.LastVehicle != null && !this.Player.Character.isInVehicle(this.LastVehicle))
                 {
                     this.LastVehicle.DoorLock = DoorLock.None;
+                    this.LastVehicle = null;
                 }
             }
             catch (Exception e)

@@ -22,8 +22,8 @@ namespace GTA
         public int Interval;
         public event EventHandler Tick;
 
-        // <script class name>.ini beside the script's assembly
-        public Script() => this.Settings = new SettingsFile(Path.Combine(Path.GetDirectoryName(this.GetType().Assembly.Location), this.GetType().Name + ".ini"));
+        // <script class name>.ini beside the script's assembly, not its shadow copy
+        public Script() => this.Settings = new SettingsFile(Path.Combine(Path.GetDirectoryName(new Uri(this.GetType().Assembly.CodeBase).LocalPath), this.GetType().Name + ".ini"));
 
         public void BindKey(Keys key, Action method) => this.BindKey(key, false, false, false, method);
 

@@ -38,6 +38,18 @@ namespace CarAlarm.Tests
             return vehicle;
         }
 
+        private Vehicle WalkAwayFromSavedCar()
+        {
+            Vehicle vehicle = this.SaveNewCar();
+            this.script.DoTick();
+            vehicle.DoorsOpen = true;
+            vehicle.EngineRunning = true;
+            this.script.Player.Character.CurrentVehicle = null;
+            this.script.Player.Character.Position = new Vector3 { X = 31 };
+            this.script.DoTick();
+            return vehicle;
+        }
+
         private static bool Called(string name, params object[] arguments)
         {
             return Function.Calls.Any(call => call.Key == name && call.Value.SequenceEqual(arguments));
@@ -131,6 +143,36 @@ namespace CarAlarm.Tests
             {
                 Assert.NotNull(typeof(CarAlarm).Assembly.GetManifestResourceStream("CarAlarm." + sound + ".wav"));
             }
+        }
+
+        [Fact]
+        public void FarFromTheSavedCarItArmsAndStaysLocked()
+        {
+            Vehicle vehicle = this.WalkAwayFromSavedCar();
+            this.script.DoTick();
+            this.script.DoTick();
+
+            Assert.False(vehicle.DoorsOpen);
+            Assert.Equal(DoorLock.PickedShutUp, vehicle.DoorLock);
+            Assert.False(vehicle.EngineRunning);
+            Assert.True(Called("FORCE_CAR_LIGHTS", vehicle, 0));
+            Assert.Equal(2, Function.Calls.Count(call => call.Key == "SET_VEH_INDICATORLIGHTS" && (bool)call.Value[1]));
+            Assert.True(Called("SET_VEH_ALARM", vehicle, true));
+        }
+
+        [Fact]
+        public void BackWithinDistanceTheSavedCarDisarms()
+        {
+            Vehicle vehicle = this.WalkAwayFromSavedCar();
+            Function.Calls.Clear();
+            this.script.Player.Character.Position = new Vector3 { X = 29 };
+            this.script.DoTick();
+
+            Assert.Equal(DoorLock.None, vehicle.DoorLock);
+            Assert.True(vehicle.InteriorLightOn);
+            Assert.True(Called("FORCE_CAR_LIGHTS", vehicle, 2));
+            Assert.True(vehicle.EngineRunning);
+            Assert.True(Called("SET_VEH_ALARM", vehicle, false));
         }
     }
 }
