@@ -56,15 +56,14 @@ namespace GTA
             string category = "";
             foreach (string line in File.Exists(path) ? File.ReadAllLines(path) : new string[0])
             {
-                string text = line.Trim();
-                int equals = text.IndexOf('=');
-                if (text.StartsWith("[") && text.EndsWith("]"))
+                string[] pair = line.Split('=');
+                if (pair.Length == 2)
                 {
-                    category = text.Substring(1, text.Length - 2);
+                    this.values[category + "/" + pair[0].Trim()] = pair[1].Trim();
                 }
-                else if (equals > 0)
+                else if (line.Trim().StartsWith("["))
                 {
-                    this.values[category + "/" + text.Substring(0, equals).Trim()] = text.Substring(equals + 1).Trim();
+                    category = line.Trim().Trim('[', ']');
                 }
             }
         }

@@ -19,10 +19,7 @@ namespace CarAlarm.Tests
             this.script = new CarAlarm();
         }
 
-        private string LogPath
-        {
-            get { return Game.InstallFolder + "\\scripts\\CarAlarm.log"; }
-        }
+        private string LogPath => Game.InstallFolder + "\\scripts\\CarAlarm.log";
 
         private Vehicle Drive(Vehicle vehicle)
         {
@@ -50,10 +47,7 @@ namespace CarAlarm.Tests
             return vehicle;
         }
 
-        private static bool Called(string name, params object[] arguments)
-        {
-            return Function.Calls.Any(call => call.Key == name && call.Value.SequenceEqual(arguments));
-        }
+        private static bool Called(string name, params object[] arguments) => Function.Calls.Any(call => call.Key == name && call.Value.SequenceEqual(arguments));
 
         [Fact]
         public void SaveKeyAsDriverSavesTheCarAndStartWasLogged()
