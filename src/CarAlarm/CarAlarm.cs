@@ -95,6 +95,8 @@ namespace CarAlarm
                     {
                         Function.Call("SET_CAR_AS_MISSION_CAR", new Parameter[] { this.SavedVehicle, false });
                         this.SavedVehicle.DoorLock = DoorLock.None;
+                        Function.Call("SET_VEH_ALARM", new Parameter[] { this.SavedVehicle, false });
+                        this.Armed = false;
                         this.SavedVehicleBlip.Delete();
                     }
 

@@ -70,17 +70,19 @@ namespace CarAlarm.Tests
         }
 
         [Fact]
-        public void SavingASecondCarReleasesTheFirst()
+        public void SavingASecondCarReleasesTheFirstEvenWhenArmed()
         {
-            Vehicle first = this.SaveNewCar();
-            first.DoorLock = DoorLock.CantLeaveIncCjX;
-            this.script.Player.Character.CurrentVehicle = null;
+            Vehicle first = this.WalkAwayFromSavedCar();
             Vehicle second = this.SaveNewCar();
+            this.script.Player.Character.CurrentVehicle = null;
+            this.script.DoTick();
 
             Assert.True(Called("SET_CAR_AS_MISSION_CAR", first, false));
             Assert.Equal(DoorLock.None, first.DoorLock);
+            Assert.True(Called("SET_VEH_ALARM", first, false));
             Assert.Null(first.Blip);
             Assert.Equal("Your car", second.Blip.Name);
+            Assert.Equal(DoorLock.PickedShutUp, second.DoorLock);
         }
 
         [Fact]
