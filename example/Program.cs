@@ -15,7 +15,7 @@ namespace CarAlarm.Example
             CarAlarm script = new CarAlarm();
             Ped player = script.Player.Character;
             List<Vehicle> cars = new List<Vehicle>();
-            Func<object, object> name = item => item is Vehicle ? "car " + (cars.IndexOf((Vehicle)item) + 1) : item;
+            Func<object, object> name = item => item is Vehicle car ? "car " + (cars.IndexOf(car) + 1) : item;
             string line;
             while ((line = Console.ReadLine()) != null)
             {
